@@ -411,7 +411,7 @@ namespace bambino.repository
 					if (m_tmpFileManager.write(blockFileName(iBlock), r.m_data, 0, r.m_data.Length)) {
 						r.m_status |= BS_IN_FILE;
 					} else {
-						Logger.error("PagedByteArray(" + m_dataType + ").saveToFile(" + iBlock + ") FAILED! Thread name:" + Thread.CurrentThread.getName());
+						Logger.error("PagedByteArray(" + m_dataType + ").saveToFile(" + iBlock + ") FAILED! Thread name:" + Thread.CurrentThread.Name);
 					}
 				}
 				// If the write failed the block stays in memory and the counter is unchanged.
