@@ -2063,7 +2063,7 @@ public abstract class ABinaryRepository : IRepository
 
         if (length <= 0)
         {
-            length = this.doCalcSegmentLength(linkID);
+            length = this.doCalcSegmentLength(linkID > 0 ? linkID : -linkID);
         }
 
         return length;

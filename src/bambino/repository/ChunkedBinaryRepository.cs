@@ -144,6 +144,17 @@ namespace bambino.repository {
 			return readPosition;
 		}
 
+		/// <summary>
+		/// A navigation block goes to the page position that calcSegWritePosition reserves for it;
+		/// map blocks keep the base behaviour.
+		/// </summary>
+		public override int prepareSegmentBlock(bool isRendering, int segOffset, int segSize) {
+			if (isRendering) {
+				return base.prepareSegmentBlock(isRendering, segOffset, segSize);
+			}
+			return calcSegWritePosition(segOffset, segSize, true);
+		}
+
 		// returns writePosition
 		/// <summary>
 		/// Calculates position starting from the offset of the segment within the segment block.

@@ -55,6 +55,9 @@ namespace bambino.repository
 
             m_sounds = new PagedByteArray(256, "sound", m_tmpFileManager);
             m_sounds.initGarbageCollector(3, 1, 10000);
+
+            // Starts the tables as BinaryRepository does; the temporary files are left alone.
+            base.clear(true);
         }
 
         public override void init(int repositoryMaxSize, bool limitRepositorySize)
@@ -139,6 +142,7 @@ namespace bambino.repository
 
             // Allocate segment storage
             m_actualSizeOfSegments = sizeOfSegments + 1;
+            m_actualSizeOfSegmentsRender = sizeOfRenderingSegments;
 
             // Allocate the index for segments, we need to allocate one more and set the
             // array of -1 out of bounds values

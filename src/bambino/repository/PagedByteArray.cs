@@ -240,11 +240,11 @@ namespace bambino.repository
 		/// </summary>
 		/// <param name="other">The source of the copy</param>
 		public virtual void copyFrom(PagedByteArray other) {
-			// This copy only proceeds when the destination has more blocks than the source;
+			// The copy only proceeds when the source's blocks fit in this array's capacity;
 			// otherwise nothing is copied.
-			DevUtil.ASSERT(other.m_data.size() < m_data.size());
+			DevUtil.ASSERT(other.m_data.size() <= m_data.capacity());
 
-			if (other.m_data.size() < m_data.size()) {
+			if (other.m_data.size() <= m_data.capacity()) {
 				clear();
 
 				// get the source blocks
