@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using bambino.common.app;
 
 namespace bambino.example {
@@ -21,7 +20,7 @@ namespace bambino.example {
 		public bool write(string name, sbyte[] data, int offset, int length) {
 			try {
 				Directory.CreateDirectory(m_folder);
-				File.WriteAllBytes(Path.Combine(m_folder, name), ((byte[])(Array)data).Skip(offset).Take(length).ToArray());
+				File.WriteAllBytes(Path.Combine(m_folder, name), new ReadOnlySpan<byte>((byte[])(Array)data, offset, length));
 				return true;
 			} catch (IOException) {
 				return false;

@@ -79,8 +79,6 @@ namespace bambino.example {
 				(repository.m_quadTreeX1, repository.m_quadTreeY1, repository.m_quadTreeX2, repository.m_quadTreeY2, 2);
 			int segments = repository.findSegments(clip);
 			Console.WriteLine("segments in the quad tree's box: " + string.Join(", ", (clip.m_obj ?? new int[0])[..segments]));
-			clip = repository.createClipData();
-			(clip.m_x1, clip.m_y1, clip.m_x2, clip.m_y2) = (repository.m_quadTreeX1, repository.m_quadTreeY1, repository.m_quadTreeX2, repository.m_quadTreeY2);
 			int pois = repository.findPois(clip);
 			VPoi poi = new VPoi();
 			for (int i = 0; i < pois; i++) {
