@@ -260,6 +260,11 @@ namespace bambino.tests {
 			Assert.Null(repository.getSound(5));
 			Assert.Null(repository.getSoundBLOB(0));
 			Assert.Equal(RouteData.bytes(20, 21), repository.getSound(25));
+
+			ABinaryRepository copy = RouteData.create(kind);
+			copy.copyFrom(repository);
+			Assert.Equal(RouteData.bytes(20, 21), copy.getSound(25));
+			Assert.Null(copy.getSound(5));
 		}
 
 		[Theory, MemberData(nameof(RouteData.KINDS), MemberType = typeof(RouteData))]

@@ -250,12 +250,16 @@ namespace bambino.repository
 				// get the source blocks
 				for (int srcID = 0; srcID < other.m_data.size(); srcID++) {
 					sbyte[] srcMem = other.getBlock(srcID);
+					// a slot that the source does not hold (deleted or never set) stays empty
+					if (srcMem == null) {
+						continue;
+					}
 
 					// allocate the destination blocks
-					int dstID = allocateNewBlock(srcMem.Length);
+					int dstID = allocateNewBlock(srcMem.Length, srcID);
 
-					// Indexes match only because clear emptied this array first and allocation
-					// appends.
+					// Indexes match because each block is allocated at its source index, so the
+					// sound ids of the names lookup still point at their sounds.
 					DevUtil.ASSERT(srcID == dstID);
 
 					// copy the data between blocks
