@@ -271,6 +271,8 @@ namespace bambino.tests {
 		public void copyReadsBackTheSame(string kind) {
 			ABinaryRepository source = loaded(kind);
 			ABinaryRepository copy = RouteData.create(kind);
+			RouteData shorter = RouteData.chain(3);           // held before: its tables are reused
+			shorter.load(copy, shorter.chunk((0, 2)), shorter.chunk((2, 1)));
 			copy.copyFrom(source);
 
 			Assert.Equal(new[] { 1, 2, -3, 4, 0 }, route(copy));
@@ -297,6 +299,8 @@ namespace bambino.tests {
 			tight.init(200, true);
 			Assert.Equal(1, tight.putData(1, route.header()));
 			Assert.Equal(-6, tight.putData(2, route.chunk((0, 2), withNames: true)));
+			// the quad tree gets its share of the budget too, not the whole tree
+			Assert.Equal(-6, tight.putData(2, route.chunk((0, 0), qtSize: route.m_quadTree.size())));
 		}
 
 		[Theory, MemberData(nameof(RouteData.KINDS), MemberType = typeof(RouteData))]
@@ -323,6 +327,31 @@ namespace bambino.tests {
 				Assert.False(repository.hasRoute() || repository.isSegmentAvailable(1));
 				Assert.Empty(files.m_files);
 			}
+		}
+
+		[Fact]
+		public void segmentsPastTheLastPageStillLetTheRestOfTheirChunkIn() {
+			// 60-byte pages hold two 25-byte segments each: five pages, planned for all twelve,
+			// leave no room for segments 11 and 12
+			ABinaryRepository repository = new ChunkedBinaryRepository(60);
+			RouteData route = RouteData.chain(12);
+			route.m_sounds.Add(new[] { 1, 2, 3 });
+			sbyte[][] chunks = Enumerable.Range(0, 12).Select(i => route.chunk((i, 1), sounds: i == 10 ? (0, 1) : default)).ToArray();
+
+			Assert.All(route.load(repository, chunks), code => Assert.Equal(1, code));
+			Assert.True(repository.isSegmentAvailable(10));
+			Assert.False(repository.isSegmentAvailable(11));
+			Assert.Equal(RouteData.bytes(1, 2, 3), repository.getSoundBLOB(0));
+		}
+
+		[Fact]
+		public void pagedBlockKeepsItsTagInAFile() {
+			PagedByteArray blocks = new PagedByteArray(4, "tag", new MemoryTmpFileManager());
+			blocks.initGarbageCollector(1, 1, 2000);
+			blocks.commitNewBlock(blocks.allocateNewBlock(2), true);
+			blocks.setTag(0, true);
+			blocks.allocateNewBlock(2);                       // the second block in memory moves block 0 to a file
+			Assert.True(blocks.getTag(0));
 		}
 	}
 }

@@ -679,8 +679,8 @@ public abstract class ABinaryRepository : IRepository
                     int destOffset = getSegmentOffset(segmentDataIdx);
                     sbyte[] segBlockBlob = getSegmentBlock(segmentDataIdx);
                     Array.Copy(buffer, iProcessingOffset, segBlockBlob, destOffset, nNavBlb);
-                    iProcessingOffset += nNavBlb;
                 }
+                iProcessingOffset += nNavBlb;
                 commitSegmentBlock(segmentDataIdx);
 
                 int mapBlbIndex = prepareSegmentBlock(SEG_TYPE_RENDER, OffsetMapBlb, nMapBlb);
@@ -689,8 +689,8 @@ public abstract class ABinaryRepository : IRepository
                     int destOffset = getSegmentOffset(mapBlbIndex);
                     sbyte[] mapBLOBArray = getSegmentBlock(mapBlbIndex);
                     Array.Copy(buffer, iProcessingOffset, mapBLOBArray, destOffset, nMapBlb);
-                    iProcessingOffset += nMapBlb;
                 }
+                iProcessingOffset += nMapBlb;
                 commitSegmentBlock(mapBlbIndex);
 
                 if (nNameLookup > 0)

@@ -109,12 +109,12 @@ namespace bambino.repository {
                   // to the main segments table size. This check is not really necessary as the table size is
                   // used only as a generous limit and not as the exact table size.
                   sizeOfSegments = m_repositoryMaxSize - maxSizeQT - 4 * numOfSegments - 4 * numOfRenderingSegments - sizeOfRenderingSegments - sizeOfNames - sizeOfNamesLookup - sizeOfShields - sizeOfSounds;
+                  sizeOfQuadTree = maxSizeQT;
 
               }
           }
 
-			// The quad tree gets the requested size, not the capped maxSizeQT; that value only
-			// reduces the segments remainder.
+			// The quad tree gets its capped share when the budget applies.
 			m_quadTree.alloc(sizeOfQuadTree);
 
 			// there are all kinds of out of range testing during getNextSegment
@@ -127,7 +127,7 @@ namespace bambino.repository {
 				m_segments = RectangularArrays.ReturnRectangularSbyteArray(1, this.m_actualSizeOfSegments);
 			}
 	
-			if(m_segmentIndex.Length < numOfSegments) {
+			if(m_segmentIndex.Length <= numOfSegments) {
 				// The extra slot lets segment IDs run from 1 to numOfSegments inclusive.
 				m_segmentIndex = new int[numOfSegments + 1];
 			}

@@ -134,6 +134,7 @@ namespace bambino.repository
                     sizeOfSegments = m_repositoryMaxSize - scaledSizeOfQuadTree - (4*numOfSegments) - (4*numOfRenderingSegments)
                                      - sizeOfRenderingSegments - sizeOfNames - sizeOfNamesLookup - sizeOfShields -
                                      sizeOfSounds;
+                    sizeOfQuadTree = scaledSizeOfQuadTree;
                 }
             }
 
@@ -146,7 +147,7 @@ namespace bambino.repository
 
             // Allocate the index for segments, we need to allocate one more and set the
             // array of -1 out of bounds values
-            if (m_segmentIndex.Length < numOfSegments)
+            if (m_segmentIndex.Length <= numOfSegments)
             {
                 m_segmentIndex = new int[numOfSegments + 1];
             }

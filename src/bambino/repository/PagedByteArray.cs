@@ -278,12 +278,14 @@ namespace bambino.repository
 		/// <param name="iBlock"></param>
 		/// <param name="val"></param>
 		public virtual void setTag(int iBlock, bool val) {
-			ByteArrayRecord r = (ByteArrayRecord)m_data.get(iBlock);
-			if (r != null) {
-				if (val) {
-					r.m_status |= BS_TAG;
-				} else {
-					r.m_status &= (sbyte)~BS_TAG;
+			lock (this) {
+				ByteArrayRecord r = (ByteArrayRecord)m_data.get(iBlock);
+				if (r != null) {
+					if (val) {
+						r.m_status |= BS_TAG;
+					} else {
+						r.m_status &= (sbyte)~BS_TAG;
+					}
 				}
 			}
 		}
@@ -422,7 +424,7 @@ namespace bambino.repository
 				if (r.isInFile()) {
 					// safely deallocate memory
 					r.m_data = null;
-					r.m_status = BS_IN_FILE;
+					r.m_status &= (sbyte)~BS_IN_MEMORY;
 					// A negative stamp marks the block as having been evicted at that time.
 					r.m_lastAccessTime = -timeStamp();
 					m_numBlocksInMemory--;
