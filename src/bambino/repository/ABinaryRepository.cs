@@ -1508,8 +1508,8 @@ public abstract class ABinaryRepository : IRepository
             readOffset += 6; // skip x,y
             readOffset += 1; // skip flags
 
-            bool bRenderType = segID < this.m_renderSegmentMinID;
-            if (bRenderType)
+            bool bNavigationType = segID < this.m_renderSegmentMinID;
+            if (bNavigationType)
             {
                 readOffset += 2; // skip name
             }
@@ -1517,7 +1517,7 @@ public abstract class ABinaryRepository : IRepository
             int b0 = buff[readOffset++] & 0xFF;
             int b1 = buff[readOffset++] & 0xFF;
 
-            if (!bRenderType)
+            if (!bNavigationType)
             {
                 b0 &= 0x3F; // Use the 6 LSB of the first been because the 2 MSB are used to code the visual type
             }
@@ -1589,9 +1589,9 @@ public abstract class ABinaryRepository : IRepository
 
             readOffset++;    // skip info
 
-            bool bRenderType = segID < this.m_renderSegmentMinID;
+            bool bNavigationType = segID < this.m_renderSegmentMinID;
 
-            if (bRenderType)
+            if (bNavigationType)
             {
                 readOffset += 2; // skip name
             }
@@ -1599,7 +1599,7 @@ public abstract class ABinaryRepository : IRepository
             b0 = buff[readOffset++] & 0xFF;
             b1 = buff[readOffset++] & 0xFF;
 
-            if (!bRenderType)
+            if (!bNavigationType)
             {
                 b0 &= 0x3F; // Use the 6 LSB of the first been because the 2 MSB are used to code the visual type
             }
@@ -1633,15 +1633,15 @@ public abstract class ABinaryRepository : IRepository
 
             readOffset++;
 
-            bool bRenderType = segID < this.m_renderSegmentMinID;
-            if (bRenderType)
+            bool bNavigationType = segID < this.m_renderSegmentMinID;
+            if (bNavigationType)
             {
                 readOffset += 2;
             }
 
             b0 = buff[readOffset++] & 0xFF;
             b1 = buff[readOffset++] & 0xFF;
-            if (!bRenderType)
+            if (!bNavigationType)
             {
                 b0 &= 0x3F; // Use the 6 LSB of the first been because the 2 MSB are used to code the visual type
             }
@@ -1770,7 +1770,7 @@ public abstract class ABinaryRepository : IRepository
         return nextLink;
     }
 
-    public virtual int getAccessibleSuccessors(int linkID, int[] outSuccessors33)
+    public virtual int getAccessibleSuccessors(int linkID, int[] outSuccessors)
     {
         int outSucc = -1;
 
@@ -1877,8 +1877,8 @@ public abstract class ABinaryRepository : IRepository
                     b0 = buff[readOffset++] & 0xFF;
                     b1 = buff[readOffset++] & 0xFF;
 
-                    outSuccessors33[i] = (short)((b0 << 8) + b1);
-                    if (outSuccessors33[i] == linkID || outSuccessors33[i] == -linkID)
+                    outSuccessors[i] = (short)((b0 << 8) + b1);
+                    if (outSuccessors[i] == linkID || outSuccessors[i] == -linkID)
                     {
                         isReversedOnItself = true;
                     }
@@ -1891,7 +1891,7 @@ public abstract class ABinaryRepository : IRepository
                     {
                         if ((info & 0x02) == 0)
                         {
-                            outSuccessors33[j] = 0;
+                            outSuccessors[j] = 0;
                         }
                         if (++j >= outSucc - 1)
                         {
@@ -1908,7 +1908,7 @@ public abstract class ABinaryRepository : IRepository
                 }
                 else
                 {
-                    outSuccessors33[outSucc - 1] = -linkID;
+                    outSuccessors[outSucc - 1] = -linkID;
                 }
             }
         }
@@ -2084,11 +2084,11 @@ public abstract class ABinaryRepository : IRepository
             sbyte[] buff = this.getSegmentBlock(segIdx);
             int readOffset = this.getSegmentOffset(segIdx);
 
-            bool bRenderType = segID < this.m_renderSegmentMinID;
+            bool bNavigationType = segID < this.m_renderSegmentMinID;
 
             readOffset += 7; // skip x,y + flags
 
-            if (bRenderType)
+            if (bNavigationType)
             {
                 readOffset += 2; // skip name
             }
@@ -2096,7 +2096,7 @@ public abstract class ABinaryRepository : IRepository
             int b0 = buff[readOffset++] & 0xFF;
             int b1 = buff[readOffset++] & 0xFF;
 
-            if (!bRenderType)
+            if (!bNavigationType)
             {
                 b0 &= 0x3F; // Use the 6 LSB of the first been because the 2 MSB are used to code the visual type
             }
@@ -3129,7 +3129,7 @@ public abstract class ABinaryRepository : IRepository
             sbyte[] buff = this.getSegmentBlock(segIdx);
             int readOffset = this.getSegmentOffset(segIdx);
 
-            bool isRenderType = segID < this.m_renderSegmentMinID;
+            bool isNavigationType = segID < this.m_renderSegmentMinID;
 
             byte by0 = (byte)buff[readOffset++];
             byte by1 = (byte)buff[readOffset++];
@@ -3143,7 +3143,7 @@ public abstract class ABinaryRepository : IRepository
 
             readOffset++;    // skip info
 
-            if (isRenderType)
+            if (isNavigationType)
             {
                 readOffset += 2; // skip name
             }
@@ -3151,7 +3151,7 @@ public abstract class ABinaryRepository : IRepository
             by0 = (byte)buff[readOffset++];
             by1 = (byte)buff[readOffset++];
 
-            if (!isRenderType)
+            if (!isNavigationType)
             {
                 by0 &= 0x3F; // Use the 6 LSB of the first been because the 2 MSB are used to code the visual type
             }
