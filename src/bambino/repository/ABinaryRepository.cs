@@ -2642,7 +2642,7 @@ public abstract class ABinaryRepository : IRepository
         int leafId;
         int poisInLeaf = 0;
 
-        for (int i = 0; i < 30; i++)
+        for (int i = 0; i < ClipDataQuadTree.MAX_NUM_SEARCH_GROUPS; i++)
         {
             leafId = clip.m_qtLeafId[i];
             if (leafId < 0)
@@ -2732,7 +2732,7 @@ public abstract class ABinaryRepository : IRepository
             sbyte quadInfo = this.m_quadTree.get(iProcessingOffset++);
             sbyte quadLevel = (sbyte)((quadInfo >> 4) & 0x0F);
             sbyte quadIndex = (sbyte)((quadInfo >> 2) & 0x03);
-            isFinalChild = (quadInfo & 0x02) != 0;
+            isFinalChild = (quadInfo & ClipDataQuadTree.QT_ISLEAF) != 0;
 
             if (quadInfo == 0 && iProcessingOffset > 4)
             {
@@ -2800,7 +2800,7 @@ public abstract class ABinaryRepository : IRepository
             }
             else
             {
-                if (isFinalChild && iRgIndex1 >= 30)
+                if (isFinalChild && iRgIndex1 >= ClipDataQuadTree.MAX_NUM_SEARCH_GROUPS)
                 {
                     Logger.error("BiraryRepository.findQuadGroup: ClipDataQuadTree.MAX_NUM_SEARCH_GROUPS limit reached, stopping the search.");
                     break;
@@ -2829,7 +2829,7 @@ public abstract class ABinaryRepository : IRepository
                     int iOffsetSegmentInfo = iProcessingOffset;
                     int rngStart = 0;
                     int crossStart = 0;
-                    if (clip.m_searchType < 10 && iSgIndex1 < 30)
+                    if (clip.m_searchType < 10 && iSgIndex1 < ClipDataQuadTree.MAX_NUM_SEARCH_GROUPS)
                     {
                         by0 = this.m_quadTree.get(iOffsetSegmentInfo++);
                         by1 = this.m_quadTree.get(iOffsetSegmentInfo++);
@@ -2879,7 +2879,7 @@ public abstract class ABinaryRepository : IRepository
                         }
                     }
 
-                    if (clip.m_searchType == 2 && iSgIndex1 < 30)
+                    if (clip.m_searchType == 2 && iSgIndex1 < ClipDataQuadTree.MAX_NUM_SEARCH_GROUPS)
                     {
                         hasSegments = false;
 
@@ -3276,7 +3276,7 @@ public abstract class ABinaryRepository : IRepository
             sbyte quadInfo = this.m_quadTree.get(iProcessingOffset++);
             sbyte quadLevel = (sbyte)((quadInfo >> 4) & 0x0f);
             sbyte quadIndex = (sbyte)((quadInfo >> 2) & 0x03);
-            bool isFinalChild = (quadInfo & 0x02) == 0x02;
+            bool isFinalChild = (quadInfo & ClipDataQuadTree.QT_ISLEAF) != 0;
             bool hasData = isFinalChild && (quadInfo & 0x01) == 0x01;
 
             if (quadInfo == 0 && iProcessingOffset > 4)

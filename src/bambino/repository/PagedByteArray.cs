@@ -92,7 +92,7 @@ namespace bambino.repository
 			m_data = new ChunkedArray(maxBlocks, 5);
 
 			// Milliseconds since DateTime's epoch; this also makes a session-unique file prefix.
-			m_startTime = DateTime.Now.Ticks / (long)1E4;
+			m_startTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 			m_filePrefix = m_startTime + ".";
 			m_lastUsedTimeStamp = -1;
 
@@ -331,7 +331,7 @@ namespace bambino.repository
 		/// <returns></returns>
 		private int timeStamp() {
 			// Milliseconds since construction; an int holds about 24 days before overflowing.
-			int result = (int)(DateTime.Now.Ticks / (long)1E4 - m_startTime);
+			int result = (int)(DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond - m_startTime);
 			if (result <= m_lastUsedTimeStamp) {
 				// Two calls in the same millisecond still get distinct, increasing stamps.
 				result = m_lastUsedTimeStamp + 1;
