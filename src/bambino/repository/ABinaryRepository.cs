@@ -664,7 +664,7 @@ public abstract class ABinaryRepository : IRepository
 
                     for (int destIdx = destOffset; destIdx < destEnd; destIdx++)
                     {
-                        this.m_quadTree.set(destIdx, (sbyte)(buffer[iProcessingOffset++] & 0xFF));
+                        this.m_quadTree.set(destIdx, buffer[iProcessingOffset++]);
                     }
                 }
 
@@ -765,11 +765,7 @@ public abstract class ABinaryRepository : IRepository
 
     private int putVPolyData(sbyte[] buffer)
     {
-        int rc = 1;
-        int iProcessingOffset = 0;
-
-        rc = -4;
-        return rc;
+        return -4;
     }
 
     private int putVPoiData(sbyte[] buffer)
@@ -1120,7 +1116,7 @@ public abstract class ABinaryRepository : IRepository
         if (emptySeg.m_namesOffset >= 0)
         {
             int readOffset = emptySeg.m_namesOffset;
-            emptySeg.m_numNames = (sbyte)(this.m_namesLookup[readOffset++] & 0xFF);
+            emptySeg.m_numNames = this.m_namesLookup[readOffset++];
 
             int maxNames = emptySeg.m_names == null ? 0 : emptySeg.m_names.Length;
             if (emptySeg.m_numNames > maxNames)
@@ -1157,7 +1153,7 @@ public abstract class ABinaryRepository : IRepository
                         }
                         if ((additionalInfo & AI_SUFFIX) != 0)
                         {
-                            emptySeg.m_names[iName].m_suffix = (sbyte)(this.m_names[nameOffset++] & 0xFF);
+                            emptySeg.m_names[iName].m_suffix = this.m_names[nameOffset++];
                         }
                     }
                 }
@@ -1443,8 +1439,7 @@ public abstract class ABinaryRepository : IRepository
 
     public virtual int fillVPolygon(int objID, VPolygon vPoly)
     {
-        int rc = -1;
-        return rc;
+        return -1;
     }
 
     public virtual int fillVPoi(int objID, VPoi vPoi)
@@ -2614,9 +2609,7 @@ public abstract class ABinaryRepository : IRepository
         this.findQuadGroup(clip);
         this.addSegmentGroups(clip);
 
-        int rc = clip != null ? clip.m_objCount : 0;
-
-        return rc;
+        return clip != null ? clip.m_objCount : 0;
     }
 
     public int findPois(AClipData aclip)
@@ -2710,8 +2703,7 @@ public abstract class ABinaryRepository : IRepository
 
     public int findPolygons(AClipData aclip)
     {
-        int iPolyCount = 0;
-        return iPolyCount;
+        return 0;
     }
 
     private void findQuadGroup(ClipDataQuadTree clip)
@@ -3510,8 +3502,7 @@ public abstract class ABinaryRepository : IRepository
 
     public virtual int calcSoundReadPosition(int offset)
     {
-        int sndIdx = offset & 0xFFFFFF;
-        return sndIdx;
+        return offset & 0xFFFFFF;
     }
 
     public virtual sbyte[]? getSound(int nameOffset)

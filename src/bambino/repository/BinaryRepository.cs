@@ -245,8 +245,7 @@ namespace bambino.repository {
 			int blockID = ((readPosition & unchecked((int)0xFF000000)) >> 24) & 0x000000FF;
 			// extract the segment block ID to elect for rendering or normal route segments
 					
-			sbyte[] segBuffer = (blockID == 255) ? this.m_segmentsRendering : this.m_segments[blockID];
-			return segBuffer;
+			return (blockID == 255) ? this.m_segmentsRendering : this.m_segments[blockID];
 		}
 
 		/// <inheritdoc/>

@@ -122,7 +122,6 @@ namespace bambino.repository {
 		/// <returns>Readable position containing the storage page id and offset within that page</returns>
 		private int calcReadPosition(int offset, sbyte[][] dataPages, int[] dataPageSizes)
 		{
-			int tmpOffsetData = offset;
 			int readPosition = -1;
 			int tmpPage = -1;
 			int calcOffset = 0;
@@ -130,14 +129,14 @@ namespace bambino.repository {
 				calcOffset += dataPageSizes[i];
 				// Picks the first page whose cumulative used size is past the offset. Example:
 				// used sizes 100 and 80 with offset 130 give page 1 and local offset 30.
-				if (tmpOffsetData < calcOffset) {
+				if (offset < calcOffset) {
 					tmpPage = i;
 					break;
 				}
 			}
 			// -1 from the base lookup and offsets beyond all used data both return -1.
-			if (tmpPage >=0 && tmpOffsetData >= 0) {
-				readPosition = (tmpPage << 24) | (tmpOffsetData - (calcOffset - dataPageSizes[tmpPage])) & 0x00FFFFFF;
+			if (tmpPage >=0 && offset >= 0) {
+				readPosition = (tmpPage << 24) | (offset - (calcOffset - dataPageSizes[tmpPage])) & 0x00FFFFFF;
 			} else {
 				readPosition = -1;
 			}

@@ -16,7 +16,7 @@ namespace bambino.repository
         /// 0x80030005.
         /// </summary>
         private const int MASK_BLOCK = unchecked((int) 0x7FFF0000); // Mid bits
-        private const int MASK_SEG_INDEX = unchecked((int) 0x0000FFFF); // Lowest bits
+        private const int MASK_SEG_INDEX = 0x0000FFFF; // Lowest bits
         private const int SHIFT_BLOCK = 16;
 
         public PagedByteArray m_segments;
@@ -283,8 +283,7 @@ namespace bambino.repository
 
         public override int getSegmentOffset(int readPosition)
         {
-            int segOffset = readPosition & PagedBinaryRepository.MASK_SEG_INDEX;
-            return segOffset;
+            return readPosition & PagedBinaryRepository.MASK_SEG_INDEX;
         }
 
         /// <summary>

@@ -160,7 +160,7 @@ namespace bambino.repository
 					ByteArrayRecord r = new ByteArrayRecord(blockSize);
 
 					// add new reference
-					m_data.set(requiredIndex, (object)r);
+					m_data.set(requiredIndex, r);
 
 					// The new block counts toward the limit right away, but it is in edit state
 					// and cannot be evicted until committed.
